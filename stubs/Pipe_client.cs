@@ -1,0 +1,59 @@
+// Stand-in for the client end of a named pipe (NamedPipeClientStream) whose WaitForPipeDrain works off Windows,
+// for the GUI's Ipc_handler in the tests. It connects to the Unix socket where .NET serves a named pipe
+// on Linux, CoreFxPipe_<name> in the temp folder, and throws TimeoutException when nothing answers in time.
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace System.IO.Pipes
+{
+    public class NamedPipeClientStream : Stream
+    {
+        private readonly string socket_path;
+        private NetworkStream stream;
+
+        public NamedPipeClientStream(string serverName, string pipeName, PipeDirection direction, PipeOptions options)
+        {
+            socket_path = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName);
+        }
+
+        public void Connect(int timeout)
+        {
+            Stopwatch waited = Stopwatch.StartNew();
+            while (true)
+            {
+                Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+                try
+                {
+                    socket.Connect(new UnixDomainSocketEndPoint(socket_path));
+                    stream = new NetworkStream(socket, true);
+                    return;
+                }
+                catch (SocketException)
+                {
+                    socket.Dispose();
+                    if (waited.ElapsedMilliseconds >= timeout)
+                        throw new TimeoutException($"The pipe {socket_path} did not answer within {timeout} ms.");
+                    Thread.Sleep(50);
+                }
+            }
+        }
+
+        // what was written is in the socket once it is flushed
+        public void WaitForPipeDrain()
+        {
+            stream.Flush();
+        }
+
+        public override bool CanRead => stream.CanRead;
+        public override bool CanSeek => false;
+        public override bool CanWrite => stream.CanWrite;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() => stream.Flush();
+        public override int Read(byte[] buffer, int offset, int count) => stream.Read(buffer, offset, count);
+        public override void Write(byte[] buffer, int offset, int count) => stream.Write(buffer, offset, count);
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+    }
+}

@@ -1,0 +1,108 @@
+// Stand-in for the named pipe's Windows-only parts that the agent's Ipc_server calls: PipeSecurity, PipeAccessRule,
+// NamedPipeServerStreamAcl.Create, message mode and WaitForPipeDrain, and WindowsIdentity.GetCurrent().
+// Compiled by the agent only off Windows. The pipe is served by .NET's own NamedPipeServerStream, which on
+// Linux is the Unix socket CoreFxPipe_<name> in the temp folder, so any .NET pipe client reaches it.
+// Unix sockets carry bytes only, so message mode is served as byte mode (one line is one message),
+// and the access rules are kept but not enforced.
+using System.Collections.Generic;
+using System.Security.AccessControl;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace System.IO.Pipes
+{
+    public class PipeSecurity
+    {
+        private readonly List<PipeAccessRule> access_rules = new List<PipeAccessRule>();
+
+        public void AddAccessRule(PipeAccessRule rule)
+        {
+            access_rules.Add(rule);
+        }
+    }
+
+    public class PipeAccessRule
+    {
+        public PipeAccessRule(string identity, PipeAccessRights rights, AccessControlType type)
+        {
+            Identity = identity;
+            Rights = rights;
+            Type = type;
+        }
+
+        public string Identity { get; }
+        public PipeAccessRights Rights { get; }
+        public AccessControlType Type { get; }
+    }
+
+    public static class NamedPipeServerStreamAcl
+    {
+        public static Pipe_server_stream Create(string pipeName, PipeDirection direction, int maxNumberOfServerInstances,
+            PipeTransmissionMode transmissionMode, PipeOptions options, int inBufferSize, int outBufferSize,
+            PipeSecurity pipeSecurity, HandleInheritability inheritability, PipeAccessRights additionalAccessRights)
+        {
+            return new Pipe_server_stream(new NamedPipeServerStream(pipeName, direction, maxNumberOfServerInstances,
+                PipeTransmissionMode.Byte, options, inBufferSize, outBufferSize));
+        }
+    }
+
+    // The server end of the pipe, with a WaitForPipeDrain that works on Unix
+    public class Pipe_server_stream : Stream
+    {
+        private readonly NamedPipeServerStream pipe;
+
+        public Pipe_server_stream(NamedPipeServerStream pipe)
+        {
+            this.pipe = pipe;
+        }
+
+        public bool IsConnected => pipe.IsConnected;
+
+        public Task WaitForConnectionAsync()
+        {
+            return pipe.WaitForConnectionAsync();
+        }
+
+        // what was written is in the socket once it is flushed
+        public void WaitForPipeDrain()
+        {
+            pipe.Flush();
+        }
+
+        public void Disconnect()
+        {
+            pipe.Disconnect();
+        }
+
+        public override bool CanRead => pipe.CanRead;
+        public override bool CanSeek => false;
+        public override bool CanWrite => pipe.CanWrite;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() => pipe.Flush();
+        public override int Read(byte[] buffer, int offset, int count) => pipe.Read(buffer, offset, count);
+        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) => pipe.ReadAsync(buffer, cancellationToken);
+        public override void Write(byte[] buffer, int offset, int count) => pipe.Write(buffer, offset, count);
+        public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) => pipe.WriteAsync(buffer, cancellationToken);
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+    }
+}
+
+namespace System.Security.Principal
+{
+    public class WindowsIdentity
+    {
+        private WindowsIdentity(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+
+        public static WindowsIdentity GetCurrent()
+        {
+            return new WindowsIdentity(Environment.UserName);
+        }
+    }
+}
