@@ -55,6 +55,17 @@ namespace scarecrow_tests
         }
 
         [Fact]
+        public async Task tracked_items_hold_the_registry_keys_as_keys()
+        {
+            await Ipc_handler.send_scarecrow_turn_on();
+
+            var tracked = JsonReader.GetTracked();
+
+            Assert.Equal(config_registry_keys, tracked.Where(item => item.object_type == Scarecrow_tracked_object_types.key).Select(item => item.parameter));
+            await Ipc_handler.send_scarecrow_turn_off();
+        }
+
+        [Fact]
         public async Task license_of_an_agent_without_one_is_free()
         {
             Assert.Equal("FREE", await Ipc_handler.send_get_license_level());

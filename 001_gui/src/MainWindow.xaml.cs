@@ -11,13 +11,6 @@ using WinRT.Interop;
 namespace scarecrow_gui;
 public sealed partial class MainWindow : Window
 { 
-    public MainWindow()
-    {
-        this.InitializeComponent();
-
-        Refresh_tracks();
-    }
-
     /// <summary>
     /// Refresh the UI tracked from backend.
     /// </summary>
@@ -50,5 +43,6 @@ public sealed partial class MainWindow : Window
     private void RefreshButton_Click(object sender, RoutedEventArgs e)
     {
         Refresh_tracks();
+        Bindings.Update();
     }
 }

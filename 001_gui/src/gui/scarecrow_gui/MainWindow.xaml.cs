@@ -28,6 +28,8 @@ namespace scarecrow_gui
             Trace.Listeners.Add(log);
             Trace.AutoFlush = true;
             // end trace log settings
+
+            Refresh_tracks();
         }
 
 
@@ -153,7 +155,11 @@ namespace scarecrow_gui
         {
             NavView.IsBackEnabled = ContentFrame.CanGoBack;
 
-            if (ContentFrame.SourcePageType != null)
+            if (ContentFrame.SourcePageType == typeof(settings_page))
+            {
+                NavView.SelectedItem = NavView.SettingsItem;
+            }
+            else if (ContentFrame.SourcePageType != null)
             {
                 NavView.SelectedItem = NavView.MenuItems
                 .OfType<NavigationViewItem>()

@@ -34,7 +34,7 @@ namespace scarecrow_gui
 
         public static bool launch_scarecrow_agent()
         {
-            const string agent_path = @"C:\Program Files\Cyber Scarecrow\scarecrow_agent.exe";
+            const string agent_path = @"C:\Program Files\TelvoVik\scarecrow_agent.exe";
             Process agent = Process.Start(agent_path);
             
             if (agent == null)

@@ -47,7 +47,7 @@ namespace scarecrow_gui
         private async void check_that_background_agent_is_running()
         {
             bool isAgentRunning = util.is_scarecrow_agent_process_running();
-            string agentPath = @"C:\Program Files\Cyber Scarecrow\scarecrow_agent.exe";
+            string agentPath = @"C:\Program Files\TelvoVik\scarecrow_agent.exe";
 
             if (!isAgentRunning)
             {
