@@ -7,10 +7,9 @@ using System.Threading;
 
 namespace System.IO.Pipes
 {
-    public class NamedPipeClientStream : Stream
+    public class NamedPipeClientStream : Pipe_stream
     {
         private readonly string socket_path;
-        private NetworkStream stream;
 
         public NamedPipeClientStream(string serverName, string pipeName, PipeDirection direction, PipeOptions options)
         {
@@ -26,7 +25,7 @@ namespace System.IO.Pipes
                 try
                 {
                     socket.Connect(new UnixDomainSocketEndPoint(socket_path));
-                    stream = new NetworkStream(socket, true);
+                    socket_stream = new NetworkStream(socket, true);
                     return;
                 }
                 catch (SocketException)
@@ -38,22 +37,5 @@ namespace System.IO.Pipes
                 }
             }
         }
-
-        // what was written is in the socket once it is flushed
-        public void WaitForPipeDrain()
-        {
-            stream.Flush();
-        }
-
-        public override bool CanRead => stream.CanRead;
-        public override bool CanSeek => false;
-        public override bool CanWrite => stream.CanWrite;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() => stream.Flush();
-        public override int Read(byte[] buffer, int offset, int count) => stream.Read(buffer, offset, count);
-        public override void Write(byte[] buffer, int offset, int count) => stream.Write(buffer, offset, count);
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
     }
 }

@@ -6,7 +6,6 @@
 // and the access rules are kept but not enforced.
 using System.Collections.Generic;
 using System.Security.AccessControl;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace System.IO.Pipes
@@ -47,13 +46,14 @@ namespace System.IO.Pipes
     }
 
     // The server end of the pipe, with a WaitForPipeDrain that works on Unix
-    public class Pipe_server_stream : Stream
+    public class Pipe_server_stream : Pipe_stream
     {
         private readonly NamedPipeServerStream pipe;
 
         public Pipe_server_stream(NamedPipeServerStream pipe)
         {
             this.pipe = pipe;
+            socket_stream = pipe;
         }
 
         public bool IsConnected => pipe.IsConnected;
@@ -63,29 +63,10 @@ namespace System.IO.Pipes
             return pipe.WaitForConnectionAsync();
         }
 
-        // what was written is in the socket once it is flushed
-        public void WaitForPipeDrain()
-        {
-            pipe.Flush();
-        }
-
         public void Disconnect()
         {
             pipe.Disconnect();
         }
-
-        public override bool CanRead => pipe.CanRead;
-        public override bool CanSeek => false;
-        public override bool CanWrite => pipe.CanWrite;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() => pipe.Flush();
-        public override int Read(byte[] buffer, int offset, int count) => pipe.Read(buffer, offset, count);
-        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) => pipe.ReadAsync(buffer, cancellationToken);
-        public override void Write(byte[] buffer, int offset, int count) => pipe.Write(buffer, offset, count);
-        public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) => pipe.WriteAsync(buffer, cancellationToken);
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
     }
 }
 
