@@ -1,11 +1,13 @@
 // Stand-in for the named pipe's Windows-only parts that the agent's Ipc_server calls: PipeSecurity, PipeAccessRule,
-// NamedPipeServerStreamAcl.Create, message mode and WaitForPipeDrain, and WindowsIdentity.GetCurrent().
+// NamedPipeServerStreamAcl.Create, message mode and WaitForPipeDrain, WindowsIdentity.GetCurrent() and the
+// well-known accounts' SecurityIdentifier.
 // Compiled by the agent only off Windows. The pipe is served by .NET's own NamedPipeServerStream, which on
 // Linux is the Unix socket CoreFxPipe_<name> in the temp folder, so any .NET pipe client reaches it.
 // Unix sockets carry bytes only, so message mode is served as byte mode (one line is one message),
 // and the access rules are kept but not enforced.
 using System.Collections.Generic;
 using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading.Tasks;
 
 namespace System.IO.Pipes
@@ -27,6 +29,11 @@ namespace System.IO.Pipes
             Identity = identity;
             Rights = rights;
             Type = type;
+        }
+
+        public PipeAccessRule(SecurityIdentifier identity, PipeAccessRights rights, AccessControlType type)
+            : this(identity.Value, rights, type)
+        {
         }
 
         public string Identity { get; }
@@ -85,5 +92,23 @@ namespace System.Security.Principal
         {
             return new WindowsIdentity(Environment.UserName);
         }
+    }
+
+    // a well-known account by its SID, which is the same in every language of Windows
+    public class SecurityIdentifier
+    {
+        private static readonly Dictionary<WellKnownSidType, string> well_known_sids = new Dictionary<WellKnownSidType, string>
+        {
+            [WellKnownSidType.NetworkSid] = "S-1-5-2",
+            [WellKnownSidType.BuiltinUsersSid] = "S-1-5-32-545",
+            [WellKnownSidType.LocalSystemSid] = "S-1-5-18"
+        };
+
+        public SecurityIdentifier(WellKnownSidType sidType, SecurityIdentifier domainSid)
+        {
+            Value = well_known_sids[sidType];
+        }
+
+        public string Value { get; }
     }
 }

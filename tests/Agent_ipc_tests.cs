@@ -99,6 +99,16 @@ namespace scarecrow_tests
             Assert.Equal("oi! wtf you doing?", response.Body);
             Assert.True(await Ipc_handler.send_scarecrow_agent_ping());
         }
+
+        [Fact]
+        public async Task a_client_that_closes_without_a_line_leaves_the_agent_serving()
+        {
+            var pipe = new NamedPipeClientStream(".", "scarecrow_ipc_server", PipeDirection.InOut, PipeOptions.None);
+            pipe.Connect(2000);
+            pipe.Dispose();
+
+            Assert.True(await Ipc_handler.send_scarecrow_agent_ping());
+        }
     }
 
     public class Agent_exit_tests : IClassFixture<Agent_process>

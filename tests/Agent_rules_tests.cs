@@ -67,6 +67,19 @@ namespace scarecrow_tests
         }
 
         [Fact]
+        public void cleanup_of_a_key_with_single_separators_removes_its_new_parents()
+        {
+            Registry.LocalMachine.CreateSubKey("SOFTWARE", true);
+            var registry_manager = new Registry_manager();
+
+            Assert.True(registry_manager.create_registry_key("HKEY_LOCAL_MACHINE", "SOFTWARE\\Single_vendor\\New_tool"));
+            registry_manager.delete_all_registry_keys();
+
+            Assert.Null(Registry.LocalMachine.OpenSubKey("SOFTWARE\\Single_vendor", false));
+            Assert.NotNull(Registry.LocalMachine.OpenSubKey("SOFTWARE", false));
+        }
+
+        [Fact]
         public void an_unknown_root_is_refused()
         {
             var registry_manager = new Registry_manager();

@@ -26,19 +26,19 @@ namespace scarecrow_agent
             
             // Deny network access to the pipe
             pipeSecurity.AddAccessRule(new PipeAccessRule(
-                "NT AUTHORITY\\NETWORK",
+                new SecurityIdentifier(WellKnownSidType.NetworkSid, null),
                 PipeAccessRights.FullControl,
                 AccessControlType.Deny));
 
             pipeSecurity.AddAccessRule(new PipeAccessRule(
-                "Users",
+                new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
                 PipeAccessRights.ReadWrite,
                 AccessControlType.Allow));
 
             pipeSecurity.AddAccessRule(new PipeAccessRule($"{WindowsIdentity.GetCurrent().Name}",
                     PipeAccessRights.FullControl, AccessControlType.Allow));
 
-            pipeSecurity.AddAccessRule(new PipeAccessRule($"SYSTEM",
+            pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
                 PipeAccessRights.FullControl, AccessControlType.Allow));
             // Create the named pipe server with security settings
             
@@ -54,19 +54,25 @@ namespace scarecrow_agent
                 var reader = new StreamReader(pipe_stream_server);
                 var writer = new StreamWriter(pipe_stream_server) { AutoFlush = true };
 
-                string receivedMessage = await reader.ReadLineAsync();
+                try {
+                    string receivedMessage = await reader.ReadLineAsync();
 
-                // Process the received message and get a response message
-                string responseMessage = ipc_message_handler(receivedMessage);
+                    // Process the received message and get a response message
+                    string responseMessage = ipc_message_handler(receivedMessage);
 
-                // Send the response message back to the client
-                await writer.WriteLineAsync(responseMessage);
-                await writer.FlushAsync();
+                    // Send the response message back to the client
+                    await writer.WriteLineAsync(responseMessage);
+                    await writer.FlushAsync();
 
-                // Wait for the stream to be flushed and then disconnect
-                pipe_stream_server.WaitForPipeDrain();
-                if (pipe_stream_server.IsConnected)
-                {
+                    // Wait for the stream to be flushed and then disconnect
+                    pipe_stream_server.WaitForPipeDrain();
+                    if (pipe_stream_server.IsConnected)
+                    {
+                        pipe_stream_server.Disconnect();
+                    }
+                } catch (IOException e) {
+                    // the client closed the pipe before the exchange was over: drop it and wait for the next one
+                    Scarecrow_agent.my_scarecrow.LogOutput(this, $"IPC client went away: {e.Message}", Scarecrow.LogLevelType.Warning);
                     pipe_stream_server.Disconnect();
                 }
 

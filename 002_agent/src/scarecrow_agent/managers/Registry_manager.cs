@@ -42,7 +42,7 @@ namespace scarecrow_agent
                 // so check if a subkey exists before we create it. if it does, this branch first one we hit should be the one
                 // where a tree didnt exist beforehand, but we made it
 
-                string[] split_strings= new_registry_key.Split("\\\\");
+                string[] split_strings= new_registry_key.Split('\\', StringSplitOptions.RemoveEmptyEntries);
 
                 string current_key = "";
                 int i = 0;
