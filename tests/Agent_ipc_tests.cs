@@ -1,5 +1,6 @@
 extern alias agent;
 
+using System.Diagnostics;
 using System.IO.Pipes;
 using System.Text.Json;
 using scarecrow_gui;
@@ -108,6 +109,24 @@ namespace scarecrow_tests
             pipe.Dispose();
 
             Assert.True(await Ipc_handler.send_scarecrow_agent_ping());
+        }
+
+        [Fact]
+        public async Task polling_the_agent_leaves_no_pipe_or_trace_listener_behind()
+        {
+            // the first call opens what the process keeps for all its sockets
+            Assert.True(await Ipc_handler.send_scarecrow_agent_ping());
+            int open_files = Directory.GetFileSystemEntries("/proc/self/fd").Length;
+
+            for (int i = 0; i < 20; i++)
+                await Ipc_handler.send_scarecrow_agent_ping();
+            Assert.InRange(Directory.GetFileSystemEntries("/proc/self/fd").Length, 0, open_files + 5);
+
+            for (int i = 0; i < 20; i++)
+                await Ipc_handler.send_scarecrow_is_running();
+            Assert.InRange(Directory.GetFileSystemEntries("/proc/self/fd").Length, 0, open_files + 5);
+
+            Assert.Single(Trace.Listeners.OfType<ConsoleTraceListener>());
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -11,7 +12,9 @@ namespace scarecrow_gui {
 
 	public static class Ipc_handler {
 		public static NamedPipeClientStream setup_connection() {
-			Trace.Listeners.Add(new ConsoleTraceListener());
+			if (!Trace.Listeners.OfType<ConsoleTraceListener>().Any()) {
+				Trace.Listeners.Add(new ConsoleTraceListener());
+			}
 			
 			var client_pipe = new NamedPipeClientStream(".", "scarecrow_ipc_server", PipeDirection.InOut, PipeOptions.None);
 			try {
@@ -27,9 +30,11 @@ namespace scarecrow_gui {
 		}
 
 		public static bool send_exit() {
-			Trace.Listeners.Add(new ConsoleTraceListener());
+			if (!Trace.Listeners.OfType<ConsoleTraceListener>().Any()) {
+				Trace.Listeners.Add(new ConsoleTraceListener());
+			}
 
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				return false;
@@ -74,7 +79,7 @@ namespace scarecrow_gui {
 		}
 
 		public static async Task<bool> send_scarecrow_turn_on() {
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				return false;
@@ -119,7 +124,7 @@ namespace scarecrow_gui {
 		}
 
 		public static async Task<bool> send_scarecrow_turn_off() {
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				return false;
@@ -162,7 +167,7 @@ namespace scarecrow_gui {
 		}
 
 		public static async Task<bool> send_scarecrow_is_running() {
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				Trace.WriteLine("GUI is scarecrow running, problem connecting to IPC Server", "GUI (error)");
@@ -207,7 +212,7 @@ namespace scarecrow_gui {
 		public static async Task<List<String>> send_get_scary_processes() {
 			List<String> scary_processes = new List<String>();
 
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				return scary_processes;
@@ -254,7 +259,7 @@ namespace scarecrow_gui {
 		public static async Task<List<String>> send_get_scary_registry() {
 			List<String> scary_registry = new List<String>();
 
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				return scary_registry;
@@ -300,7 +305,7 @@ namespace scarecrow_gui {
 		}
 		public static async Task<string> send_get_scarecrow_version() {
 
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				Trace.WriteLine("problem connecting to IPC Server", "GUI (error)");
@@ -341,7 +346,7 @@ namespace scarecrow_gui {
 		}
 		public static async Task<string> send_get_license_level() {
 
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				Trace.WriteLine("problem connecting to IPC Server","GUI (error)");
@@ -382,7 +387,7 @@ namespace scarecrow_gui {
 		}
 		public static async Task<string> send_get_license_type() {
 
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				Trace.WriteLine("problem connecting to IPC Server", "GUI (error)");
@@ -423,7 +428,7 @@ namespace scarecrow_gui {
 		}
 		public static async Task<string> send_get_license_issued_to() {
 
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				Trace.WriteLine("problem connecting to IPC Server", "GUI (error)");
@@ -464,7 +469,7 @@ namespace scarecrow_gui {
 		}
 		public static async Task<string> send_get_license_key() {
 
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				Trace.WriteLine("problem connecting to IPC Server", "GUI (error)");
@@ -505,7 +510,7 @@ namespace scarecrow_gui {
 		}
 		
 		public static async Task<bool> send_scarecrow_agent_ping() {
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				Trace.WriteLine("send_scarecrow_agent_ping(): problem connecting to IPC Server","GUI (error)");
@@ -545,7 +550,7 @@ namespace scarecrow_gui {
 		}
 
 		public static async Task<bool> send_scarecrow_is_autostart_enabled() {
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				Trace.WriteLine("GUI is scarecrow running, problem connecting to IPC Server", "GUI (error)");
@@ -589,7 +594,7 @@ namespace scarecrow_gui {
 		}
 
 		public static async Task<bool> send_scarecrow_autostart_turn_on() {
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				return false;
@@ -632,7 +637,7 @@ namespace scarecrow_gui {
 		}
 
 		public static async Task<bool> send_scarecrow_autostart_turn_off() {
-			var client_pipe = setup_connection();
+			using var client_pipe = setup_connection();
 
 			if (client_pipe == null) {
 				return false;
