@@ -35,7 +35,7 @@ namespace scarecrow_agent
                 PipeAccessRights.ReadWrite,
                 AccessControlType.Allow));
 
-            pipeSecurity.AddAccessRule(new PipeAccessRule($"{WindowsIdentity.GetCurrent().Name}",
+            pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().Name,
                     PipeAccessRights.FullControl, AccessControlType.Allow));
 
             pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
@@ -46,7 +46,7 @@ namespace scarecrow_agent
           NamedPipeServerStreamAcl.Create("scarecrow_ipc_server", PipeDirection.InOut, 10,
                 PipeTransmissionMode.Message, PipeOptions.Asynchronous, 
                 0, 0,
-                pipeSecurity,System.IO.HandleInheritability.None,(System.IO.Pipes.PipeAccessRights)0 );
+                pipeSecurity,System.IO.HandleInheritability.None,0 );
             while (true) {
                 // wait for IPC connection
                 await pipe_stream_server.WaitForConnectionAsync();
@@ -94,8 +94,8 @@ namespace scarecrow_agent
             Ipc_message failed_message = new Ipc_message();
             failed_message.Version = 1;
             failed_message.error = true;
-            failed_message.Type = "response";
-            failed_message.Action = "response";
+            failed_message.Type = Ipc_message_type.response;
+            failed_message.Action = Ipc_action.response;
             failed_message.Body = "oi! wtf you doing?";
 
             Ipc_message received_message = new Ipc_message();
@@ -110,11 +110,7 @@ namespace scarecrow_agent
             }
             //send error response if we cant decipher the message meaning we had difficulty desiianlizing the message
 
-            //ipc_messsage_type type - exchange or response types acceptable here
-            string messageType;
-
             try {
-                messageType = received_message.Type;
                 switch (received_message.Action)
                 {
                     case Ipc_action.ping:
@@ -302,7 +298,7 @@ namespace scarecrow_agent
 
             if(Scarecrow_agent.my_scarecrow.is_running == true)
             {
-                response.Body = $"true";
+                response.Body = "true";
             }
             else
             {
@@ -458,7 +454,7 @@ namespace scarecrow_agent
             
             if(Autostart.does_startup_task_exists() == true)
             {
-                response.Body = $"true";
+                response.Body = "true";
             }
             else
             {
