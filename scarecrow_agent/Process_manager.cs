@@ -32,48 +32,42 @@ namespace scarecrow_agent
             using Process process = new Process();
 
 
+            if (check_process_already_running(process_name))
+            {
+                Scarecrow_agent.my_scarecrow.LogOutput(this, $"Process_manager: process with name {process_name} already running", LogLevelType.Debug);
+                return 0;
+            }
+
+
+            string process_root = AppDomain.CurrentDomain.BaseDirectory;
+            string new_path = $"{process_root}\\fake_processess";
+
+            if (!System.IO.Directory.Exists(new_path))
+            {
+                System.IO.Directory.CreateDirectory(new_path);
+            }
+
+            string new_location = $"{process_root}\\\\fake_processess\\{process_name}.exe";
+
+            Scarecrow_agent.my_scarecrow.LogOutput(this, "creating exe for process @ " + new_location, LogLevelType.Debug);
+            extract_resource("scarecrow_agent.Resources.scarecrow_process.exe", new_location);
+
             try
             {
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.FileName = new_location;
+                process.StartInfo.CreateNoWindow = true;
 
-                if (check_process_already_running(process_name))
-                {
-                    Scarecrow_agent.my_scarecrow.LogOutput(this, $"Process_manager: process with name {process_name} already running", LogLevelType.Debug);
-                    return 0;
-                }
+                process.Start();
+                rc = process.Id;
 
-
-                string process_root = AppDomain.CurrentDomain.BaseDirectory;
-                string original_location = $"{process_root}\\scarecrow.exe";
-                string new_path = $"{process_root}\\fake_processess";
-
-                if (!System.IO.Directory.Exists(new_path))
-                {
-                    System.IO.Directory.CreateDirectory(new_path);
-                }
-
-                string new_location = $"{process_root}\\\\fake_processess\\{process_name}.exe";
-
-                Scarecrow_agent.my_scarecrow.LogOutput(this, "creating exe for process @ " + new_location, LogLevelType.Debug);
-                extract_resource("scarecrow_agent.Resources.scarecrow_process.exe", new_location);
-
-                try
-                {
-                    process.StartInfo.UseShellExecute = false;
-                    process.StartInfo.FileName = new_location;
-                    process.StartInfo.CreateNoWindow = true;
-
-                    process.Start();
-                    rc = process.Id;
-
-                    Scarecrow_agent.my_scarecrow.LogOutput(this, $"New process Started: {rc} | {process_name}.exe", LogLevelType.Debug);
-                    scarecrow_processes.Add(rc, process_name );
-                }
-                catch (Exception e)
-                {
-                    Scarecrow_agent.my_scarecrow.LogOutput(this, $"Problem starting new process {process_name}, {e}", LogLevelType.Error);
-                }
+                Scarecrow_agent.my_scarecrow.LogOutput(this, $"New process Started: {rc} | {process_name}.exe", LogLevelType.Debug);
+                scarecrow_processes.Add(rc, process_name );
             }
-            finally { }
+            catch (Exception e)
+            {
+                Scarecrow_agent.my_scarecrow.LogOutput(this, $"Problem starting new process {process_name}, {e}", LogLevelType.Error);
+            }
 
             return rc;
         }
@@ -86,7 +80,6 @@ namespace scarecrow_agent
                 Scarecrow_agent.my_scarecrow.LogOutput(this, $"Stopping process with ID: {process_id}", LogLevelType.Debug);
                 if (scarecrow_processes.ContainsKey(process_id))
                 {
-                    string sys_root = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                     string process_path = AppDomain.CurrentDomain.BaseDirectory + "\\fake_processess\\" + scarecrow_processes[process_id] +".exe";
 
                     Process porcess_to_kill = System.Diagnostics.Process.GetProcessById(process_id);
@@ -117,7 +110,7 @@ namespace scarecrow_agent
 
         public bool stop_all_processes()
         {
-            Scarecrow_agent.my_scarecrow.LogOutput(this,$"Stopping all processes", LogLevelType.Information);
+            Scarecrow_agent.my_scarecrow.LogOutput(this,"Stopping all processes", LogLevelType.Information);
             foreach (KeyValuePair<int, string> entry in scarecrow_processes.ToList())
             {
                 stop_process(entry.Key);
