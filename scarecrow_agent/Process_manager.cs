@@ -82,9 +82,9 @@ namespace scarecrow_agent
                 {
                     string process_path = AppDomain.CurrentDomain.BaseDirectory + "\\fake_processess\\" + scarecrow_processes[process_id] +".exe";
 
-                    Process porcess_to_kill = System.Diagnostics.Process.GetProcessById(process_id);
-                    porcess_to_kill.Kill();
-                    porcess_to_kill.WaitForExit();
+                    Process process_to_kill = System.Diagnostics.Process.GetProcessById(process_id);
+                    process_to_kill.Kill();
+                    process_to_kill.WaitForExit();
 
 
                     

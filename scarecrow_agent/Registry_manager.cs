@@ -92,10 +92,10 @@ namespace scarecrow_agent
         {
             Scarecrow_agent.my_scarecrow.LogOutput(this,"Removing all registry entries", LogLevelType.Information);
 
-            foreach (string registery_parent in scarecrow_registry_cleanup_list)
+            foreach (string registry_parent in scarecrow_registry_cleanup_list)
             {
-                Scarecrow_agent.my_scarecrow.LogOutput(this,"Deleding tree starting with " + registery_parent, LogLevelType.Debug);
-                delete_registry_key("HKEY_LOCAL_MACHINE", registery_parent);
+                Scarecrow_agent.my_scarecrow.LogOutput(this,"Deleding tree starting with " + registry_parent, LogLevelType.Debug);
+                delete_registry_key("HKEY_LOCAL_MACHINE", registry_parent);
             }
   
             scarecrow_registry_entries.Clear();

@@ -161,10 +161,10 @@ namespace scarecrow_agent
                     case Ipc_action.list_registry:
                         Scarecrow_agent.my_scarecrow.LogOutput(this, $"Received data: {received_message_json}", Scarecrow.LogLevelType.Debug);
 
-                        var running_registy_list = message_handler_list_registry(received_message);
-                        Scarecrow_agent.my_scarecrow.LogOutput(this, $"sending response back to client: {JsonSerializer.Serialize(running_registy_list)}", Scarecrow.LogLevelType.Debug);
+                        var running_registry_list = message_handler_list_registry(received_message);
+                        Scarecrow_agent.my_scarecrow.LogOutput(this, $"sending response back to client: {JsonSerializer.Serialize(running_registry_list)}", Scarecrow.LogLevelType.Debug);
 
-                        return (JsonSerializer.Serialize(running_registy_list));
+                        return (JsonSerializer.Serialize(running_registry_list));
 
                     case Ipc_action.get_license_level:
                         Scarecrow_agent.my_scarecrow.LogOutput(this, $"Received data: {received_message_json}", Scarecrow.LogLevelType.Debug);
@@ -414,8 +414,8 @@ namespace scarecrow_agent
                 Type = Ipc_message_type.response,
                 Action = Ipc_action.response,
             };
-            var licenc_token = Scarecrow_agent.my_scarecrow.license_manager.get_license_token();
-            response.Body = licenc_token;
+            var license_token = Scarecrow_agent.my_scarecrow.license_manager.get_license_token();
+            response.Body = license_token;
             return (response);
         }
 
