@@ -163,7 +163,7 @@ namespace scarecrow_gui
             {
                 NavView.SelectedItem = NavView.MenuItems
                 .OfType<NavigationViewItem>()
-                .First(i => i.Tag.Equals(ContentFrame.SourcePageType.FullName.ToString()));
+                .First(i => i.Tag.Equals(ContentFrame.SourcePageType.FullName));
             }
         }
     }
